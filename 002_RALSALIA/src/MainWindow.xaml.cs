@@ -17,6 +17,7 @@ using System.Windows.Controls;
 using UtilidadesCripto;
 using UtilidadesLicVal;
 using UtilidadesModernDialog;
+using ValidationRule = RALSALIA.Models.ValidationRule;
 
 namespace RALSALIA
 {
@@ -768,7 +769,7 @@ namespace RALSALIA
             string empresa = "";
             var result = CriptoAES.LeerClaveCriptoReg(regPath, "Empresa");
             // Shows "---" when the registry value is not found.
-            empresa = result.Estado == CriptoAES.EstadoRegistro.Encontrado ? result.Valor : "---";
+            empresa = result.Estado == CriptoAES.EstadoRegistro.Ok ? result.Valor : "---";
             string mensaje = $"RALSALIA\nProcesa, valida y transforma datos Excel con reglas configurables.\n" +
                             $"Versión:  {Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion}\n© {DateTime.Now.Year} QUARORIO Asistencia Informática Integral\n\n" +
                             $"Registro y licencia:\n{LicValStatus.LicenceStatus}\n{empresa}";

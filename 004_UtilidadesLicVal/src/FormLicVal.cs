@@ -202,11 +202,11 @@ namespace UtilidadesLicVal
 
                                 // leer llaves del registro, generadas en programa de inicio
                                 var resultado1 = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "Fein");
-                                string Fein = resultado1.Estado == CriptoAES.EstadoRegistro.Encontrada ? resultado1.Valor : "";
+                                string Fein = resultado1.Estado == CriptoAES.EstadoRegistro.Ok ? resultado1.Valor : "";
                                 var resultado2 = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "SrVol");
-                                string SrVol = resultado2.Estado == CriptoAES.EstadoRegistro.Encontrada ? resultado2.Valor : "";
+                                string SrVol = resultado2.Estado == CriptoAES.EstadoRegistro.Ok ? resultado2.Valor : "";
                                 var resultado3 = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "Mana");
-                                string Mana = resultado3.Estado == CriptoAES.EstadoRegistro.Encontrada ? resultado3.Valor : "";
+                                string Mana = resultado3.Estado == CriptoAES.EstadoRegistro.Ok ? resultado3.Valor : "";
 
                                 // crear y guardar llaves de activacion dentro del registro
                                 string Empresa = TxtEmpresa.Text;

@@ -119,12 +119,12 @@ namespace UtilidadesLicVal
                     }
 
                     break;
-                case CriptoAES.EstadoRegistro.MalFormada:
+                case CriptoAES.EstadoRegistro.Vacio:
                     // la clave del registro esta mal formada
                     enumValue = "kgaste";
 
                     break;
-                case CriptoAES.EstadoRegistro.Encontrada:
+                case CriptoAES.EstadoRegistro.Ok:
                     // la clave esta perfecta y almaceno la Fecha Primera Ejecucion
                     Fein = resultado.Valor;
                     // paso  a seguir validando con otra fecha
@@ -139,7 +139,7 @@ namespace UtilidadesLicVal
             if (enumValue == "sigo")
             {
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "BKFein");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     BFein = resultado.Valor;
                     if (Fein == BFein)
@@ -161,7 +161,7 @@ namespace UtilidadesLicVal
             if (enumValue == "sigo")
             {
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "SrVol");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     SrVol = resultado.Valor;
                     if (SrVol == InfoSistema.GetSerialVolumen(InfoSistema.GetLetraSistema()))
@@ -183,7 +183,7 @@ namespace UtilidadesLicVal
             if (enumValue == "sigo")
             {
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "Mana");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     Mana = resultado.Valor;
                     if (Mana == InfoSistema.GetNombreEquipo())
@@ -206,7 +206,7 @@ namespace UtilidadesLicVal
             if (enumValue == "sigo")
             {
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "Empresa");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     Empresa = resultado.Valor;
                     enumValue = "sigo";
@@ -221,7 +221,7 @@ namespace UtilidadesLicVal
             if (enumValue == "sigo")
             {
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "Ocom");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     Ocom = resultado.Valor;
                     enumValue = "sigo";
@@ -236,7 +236,7 @@ namespace UtilidadesLicVal
             if (enumValue == "sigo")
             {
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "ProdLic");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     ProdLic = resultado.Valor;
                     enumValue = "sigo";
@@ -252,7 +252,7 @@ namespace UtilidadesLicVal
             {
                 actCod = Fein + SrVol + Mana + Empresa + Ocom + ProdLic;
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "actCod");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     if (actCod == resultado.Valor)
                     {
@@ -279,7 +279,7 @@ namespace UtilidadesLicVal
             {
                 // obtengo el valor de la ultima verificacion
                 resultado = CriptoAES.LeerClaveCriptoReg(rutaRegistro, "FultVer");
-                if (resultado.Estado == CriptoAES.EstadoRegistro.Encontrada)
+                if (resultado.Estado == CriptoAES.EstadoRegistro.Ok)
                 {
                     DateTime fechaUltVer = FechasHelper.IntToDateTime(int.Parse(resultado.Valor));
                     TimeSpan diferencia = DateTime.Now - fechaUltVer;

@@ -92,7 +92,7 @@ namespace RALSALIA.Models
         /// <summary>
         /// Validates the input value against the rule.
         /// </summary>
-        public (bool isValid, string errorMessage, string processedValue) Validate(object value, string decimalSeparator = ",")
+        public (bool IsValid, string Error, string Value) Validate(object value, string decimalSeparator = ",")
         {
             // Null becomes empty, and surrounding whitespace never reaches any later check.
             var stringValue = value?.ToString()?.Trim() ?? string.Empty;

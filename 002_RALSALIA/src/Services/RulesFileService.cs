@@ -1,5 +1,6 @@
 using RALSALIA.Models;
 using ClosedXML.Excel;
+using System.IO;
 
 namespace RALSALIA.Services
 {

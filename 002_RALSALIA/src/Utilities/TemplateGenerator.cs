@@ -71,7 +71,7 @@ namespace RALSALIA.Utilities
             ws.Cell(row, 4).Value = 1;
             ws.Cell(row, 5).Value = 0;
             ws.Cell(row, 6).Value = "";
-            ws.Cell(row, 7).Value = "A:Activo, I:Inactivo, P:Pendiente";
+            ws.Cell(row, 7).Value = "A: Activo, I: Inactivo, P: Pendiente";
             ws.Cell(row, 8).Value = "Sí";
             row++;
 
@@ -177,14 +177,14 @@ namespace RALSALIA.Utilities
             wsHelp.Cell(r++, 1).Value = "Columna D - Longitud: Cantidad máxima de caracteres permitidos";
             wsHelp.Cell(r++, 1).Value = "Columna E - Decimales: Solo para tipos numéricos, cantidad de decimales";
             wsHelp.Cell(r++, 1).Value = "Columna F - Formato: Formato de fecha (ddMMyyyy) u otras observaciones para validación";
-            wsHelp.Cell(r++, 1).Value = "Columna G - Valores Permitidos: Lista separada por comas (Valor:Descripción) o 'Según tabla: archivo.xlsx'";
+            wsHelp.Cell(r++, 1).Value = "Columna G - Valores Permitidos: Lista separada por comas (Valor: Descripción) o 'Según tabla: archivo.xlsx'";
             wsHelp.Cell(r++, 1).Value = "Columna H - Requerido: 'Sí' si el campo es obligatorio, 'No' si es opcional";
             // r already points at the next free row, so adding 2 leaves two blank rows before the
             // next block.
             r += 2;
 
             wsHelp.Cell(r++, 1).Value = "EJEMPLO DE VALORES PERMITIDOS CON LISTA:";
-            wsHelp.Cell(r++, 1).Value = "A:Activo, I:Inactivo, P:Pendiente";
+            wsHelp.Cell(r++, 1).Value = "A: Activo, I: Inactivo, P: Pendiente";
             r += 2;
 
             wsHelp.Cell(r++, 1).Value = "EJEMPLO DE VALORES PERMITIDOS CON TABLA EXTERNA:";

@@ -975,8 +975,27 @@ namespace RALSALIA.Views
 
         private void BtnRefreshValidation_Click(object? sender, RoutedEventArgs e)
         {
-            // Revalidar todos los datos según las reglas actuales
-            ModernDialog.ShowInformation("Revalidar", "Revalidando datos con las reglas actuales...", this);
+            // Revalidar todos los datos según las reglas actuales. Every row is included, also
+            // rows hidden by the filters; manual-review marks are left as they are.
+            foreach (var row in _displayedRows)
+            {
+                foreach (var rule in _reviewData.Rules)
+                {
+                    ValidateCellValue(row, rule, row[rule.ColumnName] ?? string.Empty);
+                }
+            }
+
+            _hasUnsavedChanges = true;
+            UpdateStatistics();
+            dgReview.Items.Refresh();
+
+            var selectedRow = GetSelectedRowFromGrid();
+            if (selectedRow != null)
+            {
+                UpdateRowDetails(selectedRow);
+            }
+
+            ModernDialog.ShowInformation($"Datos revalidados con las reglas actuales.\nFilas con errores: {_reviewData.ErrorRows}", "Revalidar", this);
         }
 
         private void BtnApplyToColumn_Click(object? sender, RoutedEventArgs e)
@@ -1046,33 +1065,44 @@ namespace RALSALIA.Views
                 if (!shouldApply)
                     continue;
 
-                row.ClearError(columnName);
-                row.ClearWarning(columnName);
+                ValidateCellValue(row, rule, sourceValue);
+            }
+        }
 
-                var (isValid, errorMessage, normalizedValue) = rule.Validate(sourceValue, _reviewData.SourceFile.DecimalSeparator);
+        /// <summary>
+        /// Replaces the cell's error and warning with what the rule reports for sourceValue. An invalid
+        /// value leaves the cell's current value in place.
+        /// </summary>
+        private void ValidateCellValue(ProcessedDataRow row, ValidationRule rule, string sourceValue)
+        {
+            var columnName = rule.ColumnName;
 
-                if (!isValid)
-                {
-                    row.SetError(columnName, errorMessage);
-                    continue;
-                }
+            row.ClearError(columnName);
+            row.ClearWarning(columnName);
 
-                if (rule.AllowedValues != null && rule.AllowedValues.Any() && sourceValue.Contains(": "))
-                {
-                    row[columnName] = sourceValue;
-                    string valueCode = ValidationRule.ExtractValueCode(sourceValue);
-                    row.SetWarning(columnName, $"Se exportará el código '{valueCode}' de '{sourceValue}'");
-                }
-                else if (sourceValue != normalizedValue)
-                {
-                    string warning = $"Valor transformado de '{sourceValue}' a '{normalizedValue}'";
-                    row.SetWarning(columnName, warning);
-                    row[columnName] = normalizedValue;
-                }
-                else
-                {
-                    row[columnName] = sourceValue;
-                }
+            var (isValid, errorMessage, normalizedValue) = rule.Validate(sourceValue, _reviewData.SourceFile.DecimalSeparator);
+
+            if (!isValid)
+            {
+                row.SetError(columnName, errorMessage);
+                return;
+            }
+
+            if (rule.AllowedValues != null && rule.AllowedValues.Any() && sourceValue.Contains(": "))
+            {
+                row[columnName] = sourceValue;
+                string valueCode = ValidationRule.ExtractValueCode(sourceValue);
+                row.SetWarning(columnName, $"Se exportará el código '{valueCode}' de '{sourceValue}'");
+            }
+            else if (sourceValue != normalizedValue)
+            {
+                string warning = $"Valor transformado de '{sourceValue}' a '{normalizedValue}'";
+                row.SetWarning(columnName, warning);
+                row[columnName] = normalizedValue;
+            }
+            else
+            {
+                row[columnName] = sourceValue;
             }
         }
 

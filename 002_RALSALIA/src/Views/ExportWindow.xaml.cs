@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using RALSALIA.Models;
 using RALSALIA.Services;
 using Microsoft.Win32;
+using ValidationRule = RALSALIA.Models.ValidationRule;
 
 namespace RALSALIA.Views
 {
