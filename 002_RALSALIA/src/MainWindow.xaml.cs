@@ -834,13 +834,13 @@ namespace RALSALIA
                     }
                     else
                     {
-                        ModernDialog.ShowError("Error", $"Error al cargar sesión:\n{errorMessage}", this);
+                        ModernDialog.ShowError($"Error al cargar sesión:\n{errorMessage}", "Error", this);
                     }
                 }
             }
             catch (Exception ex)
             {
-                ModernDialog.ShowError("Error", $"Error al cargar sesión:\n{ex.Message}", this);
+                ModernDialog.ShowError($"Error al cargar sesión:\n{ex.Message}", "Error", this);
             }
         }
 

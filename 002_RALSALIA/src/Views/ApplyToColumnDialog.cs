@@ -44,7 +44,6 @@ namespace RALSALIA.Views
 
             // Advertencia especial para operación destructiva
             bool confirmed = ModernDialog.ShowQuestion(
-                "⚠ Confirmar Sobreescritura",
                 "⚠ ADVERTENCIA ⚠\n\n" +
                 "¿Está seguro de que desea SOBREESCRIBIR todos los valores existentes en la columna?\n\n" +
                 $"Columna: {ColumnName}\n" +
@@ -53,6 +52,7 @@ namespace RALSALIA.Views
                 "Esta acción reemplazará TODOS los datos, incluyendo valores que ya existen.\n" +
                 "Esta operación NO se puede deshacer fácilmente.\n\n" +
                 "¿Desea continuar?",
+                "⚠ Confirmar Sobreescritura",
                 this);
 
             // Doble confirmación SOLO si el usuario confirmó la primera pregunta
@@ -61,10 +61,10 @@ namespace RALSALIA.Views
                 // Asked only after the first question is accepted; declining either keeps the
                 // dialog open.
                 if (!ModernDialog.ShowQuestion(
-                    "⚠ Confirmación Final",
                     "ÚLTIMA CONFIRMACIÓN\n\n" +
                     "Se sobreescribirán TODOS los valores de la columna.\n" +
                     "¿Está absolutamente seguro?",
+                    "⚠ Confirmación Final",
                     this))
                 {
                     // Segunda confirmación rechazada, no hacer nada

@@ -112,12 +112,12 @@ namespace RALSALIA.Views
             if (_hasUnsavedChanges)
             {
                 var result = ModernDialog.ShowQuestionYesNoCancel(
-                    "Cambios No Guardados",
                     "Hay cambios no guardados en la revisión de datos.\n\n" +
                     "¿Desea guardar el estado actual antes de salir?\n\n" +
                     "• Sí: Guardar sesión y salir\n" +
                     "• No: Salir sin guardar (los cambios se perderán)\n" +
                     "• Cancelar: Continuar editando",
+                    "Cambios No Guardados",
                     this);
 
                 // Yes runs the normal save flow. If the user dismisses the save dialog, or the
@@ -777,10 +777,10 @@ namespace RALSALIA.Views
             }
 
             var confirmation = ModernDialog.ShowQuestionYesNoCancel(
-                "Confirmar borrado",
                 "¿Está seguro de borrar la fila #" + selectedRow.RowNumber + "?\n\n" +
                 "• Sí: borrar fila\n" +
                 "• No/Cancelar: no hacer nada",
+                "Confirmar borrado",
                 this);
 
             if (confirmation != DialogResultType.Yes)
@@ -814,15 +814,15 @@ namespace RALSALIA.Views
             if (string.IsNullOrWhiteSpace(columnName))
             {
                 ModernDialog.ShowInformation(
-                    "Limpiar columna",
                     "Por favor, seleccione una celda de la columna que desea limpiar.",
+                    "Limpiar columna",
                     this);
                 return;
             }
 
             var confirmation = ModernDialog.ShowQuestion(
-                "Confirmar limpieza de columna",
                 $"Se vaciarán todas las celdas de la columna '{columnName}'.\n\n¿Desea continuar?",
+                "Confirmar limpieza de columna",
                 this);
 
             if (!confirmation)
@@ -868,15 +868,15 @@ namespace RALSALIA.Views
             if (string.IsNullOrWhiteSpace(columnName))
             {
                 ModernDialog.ShowInformation(
-                    "Validar CUITs",
                     "Por favor, seleccione una celda de la columna que desea validar.",
+                    "Validar CUITs",
                     this);
                 return;
             }
 
             var confirmation = ModernDialog.ShowQuestion(
-                "Confirmar validación de CUITs",
                 $"Se validarán todos los valores de la columna '{columnName}' con el algoritmo oficial de CUIT de ARCA.\n\n¿Desea continuar?",
+                "Confirmar validación de CUITs",
                 this);
 
             if (!confirmation)
@@ -927,11 +927,11 @@ namespace RALSALIA.Views
             }
 
             ModernDialog.ShowInformation(
-                "Resultado validación de CUITs",
                 $"Columna validada: {columnName}\n" +
                 $"Total celdas revisadas: {totalRevisadas}\n" +
                 $"CUIT válidos: {cuitValidos}\n" +
                 $"CUIT inválidos: {cuitInvalidos}",
+                "Resultado validación de CUITs",
                 this);
         }
 
@@ -1006,7 +1006,7 @@ namespace RALSALIA.Views
 
             if (selectedRow == null || string.IsNullOrWhiteSpace(columnName))
             {
-                ModernDialog.ShowInformation("Aplicar a Columna", "Por favor, seleccione una celda primero.\n\nHaga clic en una celda del grid para seleccionarla.", this);
+                ModernDialog.ShowInformation("Por favor, seleccione una celda primero.\n\nHaga clic en una celda del grid para seleccionarla.", "Aplicar a Columna", this);
                 return;
             }
 
@@ -1014,7 +1014,7 @@ namespace RALSALIA.Views
             var sourceValue = selectedRow[columnName]?.ToString();
             if (string.IsNullOrWhiteSpace(sourceValue))
             {
-                ModernDialog.ShowInformation("Aplicar a Columna", "La celda seleccionada no tiene valor para copiar.", this);
+                ModernDialog.ShowInformation("La celda seleccionada no tiene valor para copiar.", "Aplicar a Columna", this);
                 return;
             }
 
@@ -1032,7 +1032,7 @@ namespace RALSALIA.Views
 
             UpdateStatistics();
             dgReview.Items.Refresh();
-            ModernDialog.ShowSuccess("Completado", $"Valor aplicado correctamente a la columna '{columnName}'.", this);
+            ModernDialog.ShowSuccess($"Valor aplicado correctamente a la columna '{columnName}'.", "Completado", this);
         }
 
         /// <summary>
@@ -1108,7 +1108,7 @@ namespace RALSALIA.Views
 
         private void BtnClearAllErrors_Click(object? sender, RoutedEventArgs e)
         {
-            if (ModernDialog.ShowQuestion("Confirmar", "¿Está seguro de que desea limpiar todos los errores?\nEsto puede generar un archivo con datos inválidos.", this))
+            if (ModernDialog.ShowQuestion("¿Está seguro de que desea limpiar todos los errores?\nEsto puede generar un archivo con datos inválidos.", "Confirmar", this))
             {
                 foreach (var row in _displayedRows)
                 {
@@ -1119,7 +1119,7 @@ namespace RALSALIA.Views
                     }
                 }
                 UpdateStatistics();
-                ModernDialog.ShowSuccess("Completado", "Errores limpiados.", this);
+                ModernDialog.ShowSuccess("Errores limpiados.", "Completado", this);
             }
         }
 
@@ -1161,7 +1161,7 @@ namespace RALSALIA.Views
             if (_reviewData.ErrorRows > 0)
             {
                 // Hay errores, preguntar si desea continuar
-                var result = ModernDialog.ShowQuestion("Advertencia", $"Hay {_reviewData.ErrorRows} filas con errores.\n¿Desea generar el archivo de todos modos?", this);
+                var result = ModernDialog.ShowQuestion($"Hay {_reviewData.ErrorRows} filas con errores.\n¿Desea generar el archivo de todos modos?", "Advertencia", this);
                 if (!result)
                 return;
             }
@@ -1239,14 +1239,14 @@ namespace RALSALIA.Views
                     // Setting DialogResult to true before Close makes Window_Closing return at
                     // once, so no unsaved-changes prompt appears after a successful export.
                     _hasUnsavedChanges = false;
-                    ModernDialog.ShowSuccess("Éxito", $"Archivo Excel generado exitosamente:\n{dialog.FileName}", this);
+                    ModernDialog.ShowSuccess($"Archivo Excel generado exitosamente:\n{dialog.FileName}", "Éxito", this);
                     // Marcar DialogResult ANTES de Close() para evitar doble diálogo en Window_Closing
                     DialogResult = true;
                     Close();
                 }
                 catch (Exception ex)
                 {
-                    ModernDialog.ShowError("Error", $"Error al generar el archivo Excel:\n{ex.Message}", this);
+                    ModernDialog.ShowError($"Error al generar el archivo Excel:\n{ex.Message}", "Error", this);
                 }
             }
         }
@@ -1266,7 +1266,7 @@ namespace RALSALIA.Views
                 
                 if (!columnNames.Any())
                 {
-                    ModernDialog.ShowWarning("Advertencia", "No hay columnas para exportar.", this);
+                    ModernDialog.ShowWarning("No hay columnas para exportar.", "Advertencia", this);
                     return;
                 }
 
@@ -1324,12 +1324,12 @@ namespace RALSALIA.Views
 
                 if (exportResult == true)
                 {
-                    ModernDialog.ShowSuccess("Éxito", "Datos exportados exitosamente a CSV/TXT.", this);
+                    ModernDialog.ShowSuccess("Datos exportados exitosamente a CSV/TXT.", "Éxito", this);
                 }
             }
             catch (Exception ex)
             {
-                ModernDialog.ShowError("Error", $"Error al exportar a CSV/TXT:\n{ex.Message}", this);
+                ModernDialog.ShowError($"Error al exportar a CSV/TXT:\n{ex.Message}", "Error", this);
             }
         }
 
@@ -1364,17 +1364,17 @@ namespace RALSALIA.Views
                     if (_sessionService.SaveSession(sessionData, selectedFileName, out result))
                     {
                         _hasUnsavedChanges = false;
-                        ModernDialog.ShowSuccess("Sesión Guardada", $"Sesión guardada exitosamente:\n{dialog.FileName}", this);
+                        ModernDialog.ShowSuccess($"Sesión guardada exitosamente:\n{dialog.FileName}", "Sesión Guardada", this);
                     }
                     else
                     {
-                        ModernDialog.ShowError("Error", $"Error al guardar sesión:\n{result}", this);
+                        ModernDialog.ShowError($"Error al guardar sesión:\n{result}", "Error", this);
                     }
                 }
             }
             catch (Exception ex)
             {
-                ModernDialog.ShowError("Error", $"Error al guardar sesión:\n{ex.Message}", this);
+                ModernDialog.ShowError($"Error al guardar sesión:\n{ex.Message}", "Error", this);
             }
         }
 
@@ -1384,7 +1384,7 @@ namespace RALSALIA.Views
             {
                 if (_hasUnsavedChanges)
                 {
-                    if (!ModernDialog.ShowQuestion("Advertencia", "Hay cambios no guardados en la sesión actual.\n¿Desea continuar? Los cambios se perderán.", this))
+                    if (!ModernDialog.ShowQuestion("Hay cambios no guardados en la sesión actual.\n¿Desea continuar? Los cambios se perderán.", "Advertencia", this))
                         return;
                 }
 
@@ -1423,20 +1423,20 @@ namespace RALSALIA.Views
                         _collectionView.Refresh();
 
                         _hasUnsavedChanges = false;
-                        ModernDialog.ShowSuccess("Sesión Cargada", $"Sesión cargada exitosamente:\n" +
+                        ModernDialog.ShowSuccess($"Sesión cargada exitosamente:\n" +
                             $"Archivo origen: {Path.GetFileName(sessionData.SourceFile.FilePath)}\n" +
                             $"Total de filas: {sessionData.Statistics.TotalRows}\n" +
-                            $"Filas con errores: {sessionData.Statistics.ErrorRows}", this);
+                            $"Filas con errores: {sessionData.Statistics.ErrorRows}", "Sesión Cargada", this);
                     }
                     else
                     {
-                        ModernDialog.ShowError("Error", $"Error al cargar sesión:\n{result}", this);
+                        ModernDialog.ShowError($"Error al cargar sesión:\n{result}", "Error", this);
                     }
                 }
             }
             catch (Exception ex)
             {
-                ModernDialog.ShowError("Error", $"Error al cargar sesión:\n{ex.Message}", this);
+                ModernDialog.ShowError($"Error al cargar sesión:\n{ex.Message}", "Error", this);
             }
         }
 
@@ -1450,21 +1450,21 @@ namespace RALSALIA.Views
                     
                     if (!EsColumnaDomicilioSeparable(columnHeaderText))
                     {
-                        ModernDialog.ShowInformation("Columna No Válida",
-                            $"La columna '{columnHeaderText}' no parece ser una columna de domicilio.\n\n" +
-                            "Esta función está diseñada para columnas llamadas 'calle', 'domicilio', 'dirección', etc.", this);
+                        ModernDialog.ShowInformation($"La columna '{columnHeaderText}' no parece ser una columna de domicilio.\n\n" +
+                            "Esta función está diseñada para columnas llamadas 'calle', 'domicilio', 'dirección', etc.",
+                            "Columna No Válida", this);
                         return;
                     }
 
-                    var confirmation = ModernDialog.ShowQuestion("Confirmar Separación de Domicilio",
-                        $"Se intentará separar el contenido de la columna '{columnHeaderText}' en los siguientes componentes (si existen en las reglas):\n\n" +
+                    var confirmation = ModernDialog.ShowQuestion($"Se intentará separar el contenido de la columna '{columnHeaderText}' en los siguientes componentes (si existen en las reglas):\n\n" +
                         "• Calle\n" +
                         "• Número / Número de puerta\n" +
                         "• Piso\n" +
                         "• Departamento\n" +
                         "• Localidad\n\n" +
                         "Los datos originales se sobrescribirán con los componentes extraídos.\n\n" +
-                        "¿Desea continuar?", this);
+                        "¿Desea continuar?",
+                        "Confirmar Separación de Domicilio", this);
                     
                     if (confirmation)
                     {
@@ -1474,7 +1474,7 @@ namespace RALSALIA.Views
             }
             catch (Exception ex)
             {
-                ModernDialog.ShowError("Error", $"Error al procesar separación de domicilio:\n{ex.Message}", this);
+                ModernDialog.ShowError($"Error al procesar separación de domicilio:\n{ex.Message}", "Error", this);
             }
         }
 
@@ -1647,10 +1647,10 @@ namespace RALSALIA.Views
 
                 if (columnDestinoMapping.Count == 0)
                 {
-                    ModernDialog.ShowWarning("Sin Columnas de Destino", 
-                        "No se encontraron columnas de destino válidas para los componentes de domicilio.\n\n" +
+                    ModernDialog.ShowWarning("No se encontraron columnas de destino válidas para los componentes de domicilio.\n\n" +
                         "Asegúrese de que las reglas incluyen columnas como:\n" +
-                        "• calle, número, piso, departamento, localidad, etc.", this);
+                        "• calle, número, piso, departamento, localidad, etc.",
+                        "Sin Columnas de Destino", this);
                     return;
                 }
 
@@ -1761,8 +1761,7 @@ namespace RALSALIA.Views
 
                 if (cantidadRevisionManual > 0)
                 {
-                    ModernDialog.ShowWarning("Separación Completada",
-                        $"Separación de domicilios completada:\n\n" +
+                    ModernDialog.ShowWarning($"Separación de domicilios completada:\n\n" +
                         $"• Total procesadas: {totalProcesadas}\n" +
                         $"• Exitosas (≥70% confianza): {exitosasConfianzaAlta}\n" +
                         $"• Parciales (40-69% confianza): {exitosasConfianzaMedia}\n" +
@@ -1770,12 +1769,12 @@ namespace RALSALIA.Views
                         $"Columnas de destino utilizadas: {columnDestinoMapping.Count}\n" +
                         $"• {string.Join(", ", columnDestinoMapping.Keys)}\n" +
                         $"{filasIndicador}\n\n" +
-                        $"Revise las filas con advertencias para verificar la separación.", this);
+                        $"Revise las filas con advertencias para verificar la separación.",
+                        "Separación Completada", this);
                 }
                 else
                 {
-                    ModernDialog.ShowSuccess("Separación Completada",
-                        $"Separación de domicilios completada:\n\n" +
+                    ModernDialog.ShowSuccess($"Separación de domicilios completada:\n\n" +
                         $"• Total procesadas: {totalProcesadas}\n" +
                         $"• Exitosas (≥70% confianza): {exitosasConfianzaAlta}\n" +
                         $"• Parciales (40-69% confianza): {exitosasConfianzaMedia}\n" +
@@ -1783,12 +1782,13 @@ namespace RALSALIA.Views
                         $"Columnas de destino utilizadas: {columnDestinoMapping.Count}\n" +
                         $"• {string.Join(", ", columnDestinoMapping.Keys)}\n" +
                         $"{filasIndicador}\n\n" +
-                        $"Revise las filas con advertencias para verificar la separación.", this);
+                        $"Revise las filas con advertencias para verificar la separación.",
+                        "Separación Completada", this);
                 }
             }
             catch (Exception ex)
             {
-                ModernDialog.ShowError("Error", $"Error durante la separación de domicilios:\n{ex.Message}", this);
+                ModernDialog.ShowError($"Error durante la separación de domicilios:\n{ex.Message}", "Error", this);
             }
         }
     }

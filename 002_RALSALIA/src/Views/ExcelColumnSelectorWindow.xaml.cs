@@ -57,7 +57,7 @@ namespace RALSALIA.Views
                 }
                 catch (Exception ex)
                 {
-                    ModernDialog.ShowError("Error", $"Error al cargar columnas: {ex.Message}", this);
+                    ModernDialog.ShowError($"Error al cargar columnas: {ex.Message}", "Error", this);
                 }
             }
         }
@@ -66,7 +66,7 @@ namespace RALSALIA.Views
         {
             if (cmbSheets.SelectedItem == null || cmbColumns.SelectedItem == null)
             {
-                ModernDialog.ShowWarning("Advertencia", "Debe seleccionar una hoja y una columna.", this);
+                ModernDialog.ShowWarning("Debe seleccionar una hoja y una columna.", "Advertencia", this);
                 return;
             }
 
