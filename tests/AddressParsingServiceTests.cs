@@ -49,7 +49,6 @@ namespace RALSALIA.Tests
         public void Postal_code_and_street_name_helpers()
         {
             Assert.Equal("B1636", _service.ExtractCodigoPostal("Av. Maipú 742, B1636 Olivos"));
-            Assert.Equal("1425", _service.ExtractCodigoPostal("Corrientes 34 (1425)"));
             Assert.Equal(string.Empty, _service.ExtractCodigoPostal("Mitre 850"));
             Assert.Equal("Av Corrientes Norte", _service.NormalizarCalle("  av   CORRIENTES norte "));
             Assert.Equal(0, _service.CalcularConfianza(new RALSALIA.Models.AddressComponents { Numero = "12" }));

@@ -8,13 +8,17 @@ namespace RALSALIA.Tests
     {
         private static readonly string[] Headers = { "Orden", "Nombre Columna", "Tipo de Dato", "Longitud", "Decimales", "Formato", "Valores Permitidos", "Requerido" };
 
-        [Fact]
-        public void Generated_rules_template_loads_its_ten_rules_with_the_province_table()
+        private static (List<ValidationRule> Rules, List<string> Errors) LoadGeneratedTemplate()
         {
             var service = new RulesFileService();
             TemplateGenerator.GenerateAllTemplates(service.RulesFolder, service.TablesFolder);
+            return service.LoadRulesFromFile(Path.Combine(service.RulesFolder, "PLANTILLA_REGLAS.xlsx"));
+        }
 
-            var (rules, errors) = service.LoadRulesFromFile(Path.Combine(service.RulesFolder, "PLANTILLA_REGLAS.xlsx"));
+        [Fact]
+        public void Generated_rules_template_loads_its_ten_rules_with_the_province_table()
+        {
+            var (rules, errors) = LoadGeneratedTemplate();
 
             Assert.Empty(errors);
             Assert.Equal(new[] { "Codigo_Cliente", "Nombre_Cliente", "Estado", "Provincia", "Monto", "Email", "Telefono", "CUIT", "DNI", "Fecha_Alta" }, rules.Select(r => r.ColumnName));
@@ -28,10 +32,7 @@ namespace RALSALIA.Tests
         [Fact]
         public void Template_state_code_is_accepted_and_exported_as_its_code()
         {
-            var service = new RulesFileService();
-            TemplateGenerator.GenerateAllTemplates(service.RulesFolder, service.TablesFolder);
-            var (rules, _) = service.LoadRulesFromFile(Path.Combine(service.RulesFolder, "PLANTILLA_REGLAS.xlsx"));
-            var estado = rules.Single(r => r.ColumnName == "Estado");
+            var estado = LoadGeneratedTemplate().Rules.Single(r => r.ColumnName == "Estado");
 
             var (isValid, error, value) = estado.Validate("A");
 

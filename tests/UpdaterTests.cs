@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Actualizador;
 
@@ -64,9 +65,11 @@ namespace RALSALIA.Tests
             var setupUrl = server.BaseUrl + "files/setup.exe";
             files["/nueva.json"] = Json("1.2.0", setupUrl);
             files["/igual.json"] = Json("1.0.0", setupUrl);
+            // MainWindow hands the program's informational version to the updater as it is.
+            var current = typeof(RALSALIA.Services.SessionService).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion;
 
-            Assert.Equal(("1.2.0", setupUrl), await new Updater(server.BaseUrl + "nueva.json", "1.0.0", Path.GetTempPath()).CheckForUpdateAsync());
-            Assert.Equal(("nohayupdates", (string?)null), await new Updater(server.BaseUrl + "igual.json", "1.0.0", Path.GetTempPath()).CheckForUpdateAsync());
+            Assert.Equal(("1.2.0", setupUrl), await new Updater(server.BaseUrl + "nueva.json", current, Path.GetTempPath()).CheckForUpdateAsync());
+            Assert.Equal(("nohayupdates", (string?)null), await new Updater(server.BaseUrl + "igual.json", current, Path.GetTempPath()).CheckForUpdateAsync());
         }
 
         [Fact]

@@ -23,8 +23,7 @@ namespace RALSALIA.Tests
         [Fact]
         public void OCO_takes_one_based_positions_and_skips_those_out_of_range()
         {
-            Assert.Equal("ca", CriptoAES.OCO("abc", new[] { 3, 1, 9 }));
-            Assert.Equal("b", CriptoAES.OCO("abc", new[] { 0, -1, 2, 4 }));
+            Assert.Equal("ca", CriptoAES.OCO("abc", new[] { 3, 0, 1, 9, -1 }));
         }
 
         [Fact]

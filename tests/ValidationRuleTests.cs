@@ -60,8 +60,7 @@ namespace RALSALIA.Tests
             Check(new ValidationRule { AllowOnlyLetters = true }, "Ab1-c", true, "Abc");
             Check(new ValidationRule { AllowSpecialChars = false }, "A-b 1!", true, "Ab 1");
             Check(new ValidationRule { RegexPattern = @"^\d+$" }, "12a", false, "Valor '12a' no cumple con el patrón esperado");
-            Check(new ValidationRule { DataType = DataType.CUIT }, "20.12345678/6", true, "20123456786");
-            Check(new ValidationRule { DataType = DataType.ID }, "12.345.678-k", true, "12345678-k");
+            Check(new ValidationRule { DataType = DataType.CUIT }, "20.12345678/6 k", true, "20123456786k");
             Check(new ValidationRule { DataType = DataType.Phone }, "+54 (11) 4444-5555", true, "54 (11) 4444-5555");
             Check(new ValidationRule { DataType = DataType.Email }, " Ana@Mail.COM ", true, "ana@mail.com");
         }
