@@ -47,7 +47,6 @@ namespace RALSALIA.Tests
             using var folder = new TempFolder();
             var service = new RulesFileService();
             var rules = Enum.GetValues<DataType>()
-                .Where(t => t != DataType.Number) // no label of its own: saved as "Texto"
                 .Select((t, i) => new ValidationRule { ColumnName = $"Col{i}", DataType = t, MaxLength = 10 + i, DecimalPlaces = i % 3, IsRequired = i % 2 == 0 })
                 .ToList();
             rules[0].AllowedValues = new List<string> { "01: Uno", "02: Dos" };
@@ -58,7 +57,7 @@ namespace RALSALIA.Tests
             var (loaded, errors) = service.LoadRulesFromFile(path);
 
             Assert.Empty(errors);
-            Assert.Equal(rules.Select(r => (r.ColumnName, r.DataType, r.MaxLength, r.DecimalPlaces, r.IsRequired, r.DateFormat)),
+            Assert.Equal(rules.Select(r => (r.ColumnName, r.DataType == DataType.Number ? DataType.Numeric : r.DataType, r.MaxLength, r.DecimalPlaces, r.IsRequired, r.DateFormat)),
                          loaded.Select(r => (r.ColumnName, r.DataType, r.MaxLength, r.DecimalPlaces, r.IsRequired, r.DateFormat)));
             Assert.Equal(rules[0].AllowedValues, loaded[0].AllowedValues);
         }

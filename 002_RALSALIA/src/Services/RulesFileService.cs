@@ -415,6 +415,7 @@ namespace RALSALIA.Services
             return dataType switch
             {
                 DataType.Numeric => "Numérico",
+                DataType.Number => "Numérico",
                 DataType.NumericWithDecimalComma => "Números con decimales separados por comas",
                 DataType.NumericWithDecimalPoint => "Números con decimales separados por puntos",
                 DataType.Integer => "Entero",
