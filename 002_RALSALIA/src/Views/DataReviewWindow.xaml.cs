@@ -701,47 +701,7 @@ namespace RALSALIA.Views
                         // what this validation reports.
                         if (rule != null && editedValue != null)
                         {
-                            // Limpiar errores y advertencias anteriores
-                            row.ClearError(columnName);
-                            row.ClearWarning(columnName);
-
-                            // Validar el nuevo valor
-                            var (isValid, errorMessage, normalizedValue) = rule.Validate(editedValue, _reviewData.SourceFile.DecimalSeparator);
-
-                            if (!isValid)
-                            {
-                                // Si no es válido, establecer error
-                                row.SetError(columnName, errorMessage);
-                            }
-                            else
-                            {
-                                // Verificar si el valor necesita normalización
-                                // Para columnas con valores permitidos, extraer el código antes de ": "
-                                if (rule.AllowedValues != null && rule.AllowedValues.Any() && editedValue.Contains(": "))
-                                {
-                                    // Allowed-value text of the form "code: description" is kept
-                                    // whole in the grid. The warning records the code that export
-                                    // will write.
-                                    row[columnName] = editedValue;
-                                    string valueCode = ValidationRule.ExtractValueCode(editedValue);
-                                    row.SetWarning(columnName, $"Se exportará el código '{valueCode}' de '{editedValue}'");
-                                }
-                                else if (editedValue != normalizedValue)
-                                {
-                                    // Establecer advertencia de que se normalizó
-                                    string warning = $"Valor transformado de '{editedValue}' a '{normalizedValue}'";
-                                    row.SetWarning(columnName, warning);
-                                    // The cell takes the normalized value only when validation
-                                    // changed it, and the warning records both forms.
-                                    row[columnName] = normalizedValue;
-                                }
-                                else
-                                {
-                                    // Usar el valor original editado como estaba antes
-                                    row[columnName] = editedValue;
-                                }
-                            }
-
+                            ValidateCellValue(row, rule, editedValue);
                             _hasUnsavedChanges = true;
                         }
                         else
