@@ -91,7 +91,13 @@ namespace RALSALIA.Tests
             Assert.Equal(installer, File.ReadAllBytes(saved));
 
             Assert.Equal("errorupdate", await updater.DownloadUpdateAsync(server.BaseUrl + "files/tiny.exe"));
-            Assert.Equal("errorupdate", await updater.DownloadUpdateAsync($"http://127.0.0.1:{LocalHttpServer.FreePort()}/files/setup.exe"));
+            var dead = $"http://127.0.0.1:{LocalHttpServer.FreePort()}/";
+            Assert.Equal("errorupdate", await new Updater(dead + "update.json", "1.0.0", downloadPath).DownloadUpdateAsync(dead + "files/setup.exe"));
+
+            // A file from another server than the update server's is neither saved nor started.
+            using var other = new LocalHttpServer(new Dictionary<string, byte[]> { ["/files/otro.exe"] = installer });
+            Assert.Equal("errorupdate", await updater.ApplyUpdateAsync(other.BaseUrl + "files/otro.exe"));
+            Assert.False(File.Exists(Path.Combine(downloadPath, "otro.exe")));
 
             Assert.Equal("errorupdate", await updater.ApplyUpdateAsync(server.BaseUrl + "files/tiny.exe"));
             Assert.False(File.Exists(Path.Combine(downloadPath, "tiny.exe")));

@@ -41,7 +41,14 @@ namespace Actualizador
             {
                 Directory.CreateDirectory(DownloadPath);
 
-                string? fileName = Path.GetFileName(fileUrl);
+                // Only a file from the update server that serves the manifest is downloaded.
+                Uri fileUri = new(fileUrl);
+                if (Uri.Compare(fileUri, new Uri(UpdateUrl), UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) != 0)
+                {
+                    throw new InvalidDataException("El archivo de actualización no proviene del servidor de actualizaciones.");
+                }
+
+                string? fileName = Path.GetFileName(fileUri.AbsolutePath);
                 if (string.IsNullOrWhiteSpace(fileName))
                 {
                     fileName = "update.exe";
@@ -83,7 +90,8 @@ namespace Actualizador
             {
                 return filePath;
             }
-            new Process { StartInfo = new ProcessStartInfo(filePath) { UseShellExecute = true } }.Start();
+            using Process process = new() { StartInfo = new ProcessStartInfo(filePath) { UseShellExecute = true } };
+            process.Start();
             return filePath;
         }
         public async Task<(string, string?)> CheckForUpdateAsync()
