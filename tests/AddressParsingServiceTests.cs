@@ -45,11 +45,33 @@ namespace RALSALIA.Tests
             Assert.False(_service.ValidarComponentes(parts));
         }
 
+        [Theory]
+        [InlineData("Av. Corrientes 1234 Departamento 4", "Av. Corrientes", "1234", "", "4")]
+        [InlineData("Mitre 850 Dep 4", "Mitre", "850", "", "4")]
+        [InlineData("Mitre 850 PB", "Mitre PB", "850", "", "")]
+        public void Unit_and_floor_words_leave_the_house_number_alone(string address, string street, string number, string floor, string unit)
+        {
+            var parts = _service.ParseAddress(address);
+
+            Assert.Equal((street, number, floor, unit), (parts.Calle, parts.Numero, parts.Piso, parts.Departamento));
+        }
+
+        [Fact]
+        public void An_address_without_house_number_is_only_partly_parsed()
+        {
+            var parts = _service.ParseAddress("Mitre, Olivos");
+
+            Assert.Equal(("Mitre", "Olivos"), (parts.Calle, parts.Localidad));
+            Assert.False(parts.ParsingExitoso);
+        }
+
         [Fact]
         public void Postal_code_and_street_name_helpers()
         {
             Assert.Equal("B1636", _service.ExtractCodigoPostal("Av. Maipú 742, B1636 Olivos"));
+            Assert.Equal("B1636AAB", _service.ExtractCodigoPostal("Av. Maipú 742, B1636AAB Olivos"));
             Assert.Equal(string.Empty, _service.ExtractCodigoPostal("Mitre 850"));
+            Assert.Equal(string.Empty, _service.ExtractCodigoPostal("Mitre 1234, Olivos"));
             Assert.Equal("Av Corrientes Norte", _service.NormalizarCalle("  av   CORRIENTES norte "));
             Assert.Equal(0, _service.CalcularConfianza(new RALSALIA.Models.AddressComponents { Numero = "12" }));
         }

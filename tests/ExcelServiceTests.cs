@@ -15,7 +15,11 @@ namespace RALSALIA.Tests
             using (var workbook = new XLWorkbook())
             {
                 var sheet = workbook.Worksheets.Add("Datos");
-                workbook.Worksheets.Add("Otra");
+                var other = workbook.Worksheets.Add("Otra");
+                other.Cell("B1").Value = "Codigo";
+                other.Cell("D1").Value = "Nombre";
+                other.Cell("B2").Value = 7;
+                other.Cell("D2").Value = "Eva";
                 sheet.Cell("A1").Value = "Reporte";
                 sheet.Cell("A2").Value = "Codigo";
                 sheet.Cell("B2").Value = "  ";
@@ -45,6 +49,10 @@ namespace RALSALIA.Tests
             info.LastDataRow = null;
             info.IgnoreRowsWithoutData = false;
             Assert.Equal(new[] { "Ana", "", "Luis", "Eva" }, service.ReadExcelData(info).Select(r => r["Nombre"].ToString()));
+
+            // Headers that start after column A, with a gap between them, read their own columns.
+            var otherRow = Assert.Single(service.ReadExcelData(new ExcelFileInfo { FilePath = path, SelectedSheet = "Otra" }));
+            Assert.Equal(("7", "Eva"), (otherRow["Codigo"].ToString(), otherRow["Nombre"].ToString()));
 
             var missing = Assert.Throws<FileAccessException>(() => service.LoadExcelFile(folder.PathOf("no_existe.xlsx")));
             Assert.Equal(FileAccessType.Read, missing.AccessType);

@@ -83,7 +83,7 @@ namespace RALSALIA.Tests
         public void ExportToFixedWidthText_pads_by_bytes_in_the_chosen_encoding()
         {
             using var folder = new TempFolder();
-            var input = ConsolidatedWorkbook(folder, 2);
+            var input = folder.Workbook("consolidado.xlsx", "Datos Procesados", new object?[] { "Codigo", "Nombre" }, new object?[] { 1, "Ñandú" }, new object?[] { -2, "N2" });
             var output = folder.PathOf("datos.txt");
             var service = new DataProcessingService();
             var widths = new Dictionary<string, int> { ["Codigo"] = 4, ["Nombre"] = 6 };
@@ -93,7 +93,7 @@ namespace RALSALIA.Tests
             var ansi = Encoding.GetEncoding(1252);
 
             Assert.True(service.ExportToFixedWidthText(input, output, widths, columns, rules, null, null, ansi));
-            Assert.Equal(ansi.GetBytes("0001Ñandú \r\n0002N2    "), File.ReadAllBytes(output));
+            Assert.Equal(ansi.GetBytes("0001Ñandú \r\n-002N2    "), File.ReadAllBytes(output));
 
             Assert.True(service.ExportToFixedWidthText(input, output, widths, columns, rules, 1, "FIN", new UTF8Encoding(true)));
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }.Concat(Encoding.UTF8.GetBytes("0001Ñand \r\nFIN")), File.ReadAllBytes(output));

@@ -75,7 +75,8 @@ namespace RALSALIA.Tests
 
             var wrong = folder.Workbook("errores.xlsx", "Reglas", Headers.ToArray<object?>(),
                 new object?[] { 1, "Codigo", "Desconocido", "abc", 0, "", "", "Sí" },
-                new object?[] { 2, "Provincia", "Texto", 2, 0, "", "Según tabla: no_existe.xlsx", "No" });
+                new object?[] { 2, "Provincia", "Texto", 2, 0, "", "Según tabla: no_existe.xlsx", "No" },
+                new object?[] { 3, "Nombre", "Letras", 20, 0, "", "", "No" });
             var (wrongValid, wrongErrors) = service.ValidateRulesFileStructure(wrong);
             Assert.False(wrongValid);
             Assert.Equal(new[]

@@ -21,14 +21,14 @@ namespace RALSALIA.Services
         // Patrones para piso/departamento
         private static readonly string[] PatronesPiso = new[]
         {
-            @"(?:piso|p\.?|°)\s*(\d+)",
-            @"(\d+)\s*(?:piso|p\.?|°)",
+            @"(?:piso|\bp\.?|°)\s*(\d+)",
+            @"(\d+)\s*(?:piso|p\b\.?|°)",
             @"(\d+)(?:er|do|ro|to|mo)\s*(?:piso)?"
         };
 
         private static readonly string[] PatronesDepartamento = new[]
         {
-            @"(?:dto\.?|dpto\.?|depto\.?|dep\.?|departamento)\s*([a-zA-Z0-9]+)",
+            @"(?:departamento|dto\.?|dpto\.?|depto\.?|dep\.?)\s*([a-zA-Z0-9]+)",
             @"\b(\d+)\s+([a-zA-Z])\s*$", // Número seguido de letra al final (ej: "455 B")
             @"unidad\s*([a-zA-Z0-9]+)"
         };
@@ -142,7 +142,7 @@ namespace RALSALIA.Services
                 }
 
                 // 5. Evaluar si el parsing fue exitoso
-                resultado.ParsingExitoso = componentesDetectados.Count >= 2; // Mínimo calle y número
+                resultado.ParsingExitoso = componentesDetectados.Contains("Calle") && componentesDetectados.Contains("Número"); // Mínimo calle y número
                 resultado.ComponentesDetectados = string.Join(", ", componentesDetectados);
                 
                 if (resultado.ParsingExitoso)
@@ -240,8 +240,8 @@ namespace RALSALIA.Services
             if (string.IsNullOrWhiteSpace(direccion))
                 return string.Empty;
 
-            // Buscar código postal argentino (4 dígitos, opcionalmente precedidos por una letra)
-            var match = Regex.Match(direccion, @"\b([A-Z]?\d{4})\b");
+            // Buscar código postal argentino (letra de provincia y 4 dígitos, opcionalmente seguidos de 3 letras)
+            var match = Regex.Match(direccion, @"\b([A-Z]\d{4}(?:[A-Z]{3})?)\b");
             return match.Success ? match.Groups[1].Value : string.Empty;
         }
 

@@ -74,9 +74,8 @@ namespace RALSALIA.Services
                         
                         if (!validation.IsValid)
                         {
-                            // The row is reported as i + 2, so the first data row appears as row
-                            // 2.
-                            result.Errors.Add($"Fila {i + 2}, Columna '{mapping.DestinationColumn}': {validation.Error}");
+                            // The row is reported as i + FirstDataRow, as in the review.
+                            result.Errors.Add($"Fila {i + sourceFile.FirstDataRow}, Columna '{mapping.DestinationColumn}': {validation.Error}");
                             rowHasError = true;
                         }
 
@@ -394,8 +393,11 @@ namespace RALSALIA.Services
             // Calcular bytes de relleno restantes
             int remainingBytes = width - byteCount;
 
-            // Se rellena con caracteres ASCII (1 byte cada uno): ceros a la izquierda para numéricos, espacios a la derecha para el resto
+            // Se rellena con caracteres ASCII (1 byte cada uno): ceros a la izquierda para numéricos (tras el signo menos), espacios a la derecha para el resto
             var paddingStr = new string(isNumeric ? '0' : ' ', remainingBytes);
+
+            if (isNumeric && truncated.StartsWith('-'))
+                return "-" + paddingStr + truncated.Substring(1);
 
             return isNumeric ? paddingStr + truncated : truncated + paddingStr;
         }

@@ -141,13 +141,15 @@ namespace RALSALIA.Services
             
             // Obtener encabezados
             var headers = new List<string>();
+            var headerColumns = new List<int>();
             foreach (var cell in worksheet.Row(fileInfo.HeaderRow).CellsUsed())
             {
                 headers.Add(cell.GetString().Trim());
+                headerColumns.Add(cell.Address.ColumnNumber);
             }
             
             // Leer datos
-            var lastRow = fileInfo.LastDataRow ?? worksheet.LastRowUsed()!.RowNumber();
+            var lastRow = fileInfo.LastDataRow ?? worksheet.LastRowUsed()?.RowNumber() ?? 0;
             for (int rowNum = fileInfo.FirstDataRow; rowNum <= lastRow; rowNum++)
             {
                 var row = worksheet.Row(rowNum);
@@ -162,9 +164,9 @@ namespace RALSALIA.Services
                 var rowData = new Dictionary<string, object>();
                 for (int colIndex = 0; colIndex < headers.Count; colIndex++)
                 {
-                    var cell = row.Cell(colIndex + 1);
-                    // Values are taken by position: the i-th used header cell takes column i + 1.
-                    // If two headers share a name, the later column overwrites the earlier key.
+                    var cell = row.Cell(headerColumns[colIndex]);
+                    // Each header takes the values of its own column. If two headers share a
+                    // name, the later column overwrites the earlier key.
                     rowData[headers[colIndex]] = cell.Value;
                 }
                 
@@ -267,10 +269,10 @@ namespace RALSALIA.Services
                 for (int i = 0; i < distinct.Count; i++)
                     validationWs.Cell(i + 2, valCol).Value = distinct[i];
 
-                // Spaces become underscores because defined names cannot contain spaces. If Add
-                // throws, for example for a name already defined, the exception is discarded and
-                // the validation below is still tried.
-                var listName = $"List_{catalogColumnName.Replace(" ", "_")}";
+                // The name is taken from the list's column on the hidden sheet, so it is valid and
+                // unique whatever the column is called. If Add throws, the exception is discarded
+                // and the validation below is still tried.
+                var listName = $"List_{valCol}";
                 // Row 1 holds the column name and the values start in row 2. So three values span
                 // rows 2 to 4.
                 var listRange = validationWs.Range(validationWs.Cell(2, valCol), validationWs.Cell(distinct.Count + 1, valCol));

@@ -84,10 +84,7 @@ namespace RALSALIA.Services
                         // Validar tipo de dato si se especificó uno
                         if (dataType == DataType.String && 
                             !string.IsNullOrWhiteSpace(dataTypeStr) && 
-                            !dataTypeStr.Equals("String", StringComparison.OrdinalIgnoreCase) &&
-                            !dataTypeStr.Equals("Texto", StringComparison.OrdinalIgnoreCase) &&
-                            !dataTypeStr.Equals("Alfanumérico", StringComparison.OrdinalIgnoreCase) &&
-                            !dataTypeStr.Equals("Alfabético", StringComparison.OrdinalIgnoreCase))
+                            !new[] { "letras", "alfabético", "alfabetico", "alfanumérico", "alfanumerico", "alphanumeric", "string", "texto", "text" }.Contains(dataTypeStr.ToLower()))
                         {
                             errors.Add($"Fila {rowNumber}: Tipo de dato no reconocido '{dataTypeStr}'.");
                         }

@@ -990,6 +990,7 @@ namespace RALSALIA.Views
 
             ApplyValueToColumn(columnName, sourceValue, option);
 
+            _hasUnsavedChanges = true;
             UpdateStatistics();
             dgReview.Items.Refresh();
             ModernDialog.ShowSuccess($"Valor aplicado correctamente a la columna '{columnName}'.", "Completado", this);
@@ -1078,6 +1079,7 @@ namespace RALSALIA.Views
                         row.ClearError(colName);
                     }
                 }
+                _hasUnsavedChanges = true;
                 UpdateStatistics();
                 ModernDialog.ShowSuccess("Errores limpiados.", "Completado", this);
             }
@@ -1213,8 +1215,8 @@ namespace RALSALIA.Views
 
         private void BtnCancel_Click(object? sender, RoutedEventArgs e)
         {
-            // DialogResult is false here, so Window_Closing still offers to save pending changes.
-            DialogResult = false;
+            // Closing without a DialogResult makes ShowDialog return false, and Window_Closing still
+            // offers to save pending changes, once.
             Close();
         }
 
