@@ -52,11 +52,10 @@ namespace UtilidadesModernDialog
             
             if (dialog.Owner != null)
             {
-                // Unlike ModernDialogWindow, this uses the owner's Width and Height, which are NaN
-                // when the owner sizes to content; the resulting Left and Top would then be NaN
-                // too.
-                dialog.Left = dialog.Owner.Left + (dialog.Owner.Width - dialog.ActualWidth) / 2;
-                dialog.Top = dialog.Owner.Top + (dialog.Owner.Height - dialog.ActualHeight) / 2;
+                // Like ModernDialogWindow, this uses the owner's rendered size, which is set also
+                // when the owner sizes to content.
+                dialog.Left = dialog.Owner.Left + (dialog.Owner.ActualWidth - dialog.ActualWidth) / 2;
+                dialog.Top = dialog.Owner.Top + (dialog.Owner.ActualHeight - dialog.ActualHeight) / 2;
             }
             else
             {

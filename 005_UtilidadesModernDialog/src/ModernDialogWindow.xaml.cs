@@ -100,8 +100,8 @@ namespace UtilidadesModernDialog
                     break;
 
                 case DialogButtons.OKCancel:
-                    // With IsCancel, Escape would also trigger the cancel button, but OnKeyDown
-                    // also handles Escape and always sets Cancel as the result.
+                    // With IsCancel, Escape would also trigger the cancel button; OnKeyDown handles
+                    // Escape too and gives the same result as that button.
                     AddButton("Cancelar", DialogResultType.Cancel, "SecondaryButton", isCancel: true);
                     AddButton("Aceptar", DialogResultType.OK, "PrimaryButton");
                     break;
@@ -164,7 +164,8 @@ namespace UtilidadesModernDialog
 
             if (e.Key == Key.Escape)
             {
-                Result = DialogResultType.Cancel;
+                // Escape gives the result of the dialog's cancel button: No for YesNo, else Cancel.
+                Result = _config.Buttons == DialogButtons.YesNo ? DialogResultType.No : DialogResultType.Cancel;
                 DialogResult = false;
                 Close();
             }
