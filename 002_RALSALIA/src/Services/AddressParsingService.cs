@@ -142,7 +142,7 @@ namespace RALSALIA.Services
                 }
 
                 // 5. Evaluar si el parsing fue exitoso
-                resultado.ParsingExitoso = componentesDetectados.Contains("Calle") && componentesDetectados.Contains("Número"); // Mínimo calle y número
+                resultado.ParsingExitoso = ValidarComponentes(resultado); // Mínimo calle y número
                 resultado.ComponentesDetectados = string.Join(", ", componentesDetectados);
                 
                 if (resultado.ParsingExitoso)
