@@ -1,6 +1,3 @@
-using System.Windows;
-using UtilidadesModernDialog;
-
 namespace RALSALIA.Views
 {
     /// <summary>
@@ -12,5 +9,4 @@ namespace RALSALIA.Views
         KeepExisting,
         Cancel
     }
-
 }
