@@ -116,12 +116,12 @@ namespace UtilidadesModernDialog
             };
 
             // ShowDialog's return value is ignored because Result carries the exact button.
-            // Closing by Escape gives Cancel, which here reads as false just like No.
+            // Closing by Escape gives No.
             var dialog = new ModernDialogWindow(config);
             dialog.ShowDialog();
             
-            // Any result other than Yes returns false, including Cancel from Escape and None if
-            // the window closes some other way.
+            // Any result other than Yes returns false, including No from Escape and None if the
+            // window closes some other way.
             return dialog.Result == DialogResultType.Yes;
         }
 

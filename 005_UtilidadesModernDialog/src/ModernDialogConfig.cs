@@ -67,7 +67,7 @@ namespace UtilidadesModernDialog
         public string? CustomButton3Text { get; set; }
         public System.Windows.Window? Owner { get; set; }
         
-        // ✅ NUEVO: Configuración responsive
+        // Configuración responsive
         public double Width { get; set; } = 450;
         /// <summary>
         /// AdjustWindowSize clamps its computed width between MinWidth and MaxWidth; the Width

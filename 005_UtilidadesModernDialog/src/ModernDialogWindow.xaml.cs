@@ -37,7 +37,7 @@ namespace UtilidadesModernDialog
                 DetailedMessageText.Text = _config.DetailedMessage;
             }
 
-            // ✅ Solo establecer Owner si es necesario para cálculos responsive
+            // Solo establecer Owner si es necesario para cálculos responsive
             if (_config.Owner != null)
             {
                 // Owner is needed before the Loaded handler runs, because that handler centers
@@ -51,7 +51,7 @@ namespace UtilidadesModernDialog
             // content.
             AdjustWindowSize();
             
-            // ✅ Forzar el cálculo del layout después de aplicar cambios
+            // Forzar el cálculo del layout después de aplicar cambios
             UpdateLayout();
         }
 
@@ -189,7 +189,7 @@ namespace UtilidadesModernDialog
         }
 
         /// <summary>
-        /// ✅ MÉTODO MEJORADO: Ajusta el tamaño de la ventana con control responsive completo
+        /// Ajusta el tamaño de la ventana con control responsive completo
         /// </summary>
         private void AdjustWindowSize()
         {
@@ -231,7 +231,7 @@ namespace UtilidadesModernDialog
             // Only the height follows the content; the width stays at the value computed above.
             SizeToContent = SizeToContent.Height;
             
-            // ✅ Suscribirse al evento Loaded para ajustes finales (se añade ANTES de ShowDialog)
+            // Suscribirse al evento Loaded para ajustes finales (se añade ANTES de ShowDialog)
             Loaded += (s, e) =>
             {
                 // Forces a measure so ActualWidth and ActualHeight reflect the final content
