@@ -72,15 +72,15 @@ namespace Actualizador
             }
             catch (HttpRequestException)
             {
-                return ("errorupdate");
+                return "errorupdate";
             }
             catch (TaskCanceledException)
             {
-                return ("errorupdate");
+                return "errorupdate";
             }
             catch (Exception)
             {
-                return ("errorupdate");
+                return "errorupdate";
             }
         }
         public async Task<string> ApplyUpdateAsync(string fileUrl)

@@ -33,8 +33,7 @@ namespace UtilidadesSQL
             };
 
             // The connection is returned unopened; the query helpers open it when needed.
-            var ncon = (new SqlConnection(builder.ConnectionString));
-            return ncon;
+            return new SqlConnection(builder.ConnectionString);
         }
 
         public static DataTable QuerySelect(SqlConnection cnn, string[] campos, string tabla, string condicion, string orderby, string ascodesc, string groupby, Dictionary<string, object> parametros = null)
