@@ -285,7 +285,7 @@ namespace RALSALIA.Views
 
                 foreach (var columnName in row.GetColumnNames())
                 {
-                    var value = row[columnName]?.ToString() ?? string.Empty;
+                    var value = row[columnName] ?? string.Empty;
                     if (value.ToLower().Contains(searchText))
                     {
                         found = true;
@@ -636,7 +636,7 @@ namespace RALSALIA.Views
             foreach (var colName in row.GetColumnNames())
             {
                 var originalValue = row.GetOriginalValue(colName);
-                var currentValue = row[colName]?.ToString() ?? string.Empty;
+                var currentValue = row[colName] ?? string.Empty;
 
                 if (originalValue != currentValue)
                 {
@@ -851,7 +851,7 @@ namespace RALSALIA.Views
             foreach (var row in _displayedRows)
             {
                 totalRevisadas++;
-                string rawValue = row[columnName]?.ToString() ?? string.Empty;
+                string rawValue = row[columnName] ?? string.Empty;
 
                 if (IsValidArcaCuit(rawValue))
                 {
@@ -971,7 +971,7 @@ namespace RALSALIA.Views
             }
 
             // A blank source cell is refused, so this action never spreads empty values.
-            var sourceValue = selectedRow[columnName]?.ToString();
+            var sourceValue = selectedRow[columnName];
             if (string.IsNullOrWhiteSpace(sourceValue))
             {
                 ModernDialog.ShowInformation("La celda seleccionada no tiene valor para copiar.", "Aplicar a Columna", this);
@@ -1008,7 +1008,7 @@ namespace RALSALIA.Views
 
             foreach (var row in _displayedRows)
             {
-                var existingValue = row[columnName]?.ToString();
+                var existingValue = row[columnName];
                 bool shouldApply = false;
 
                 switch (option)
@@ -1147,10 +1147,9 @@ namespace RALSALIA.Views
                     foreach (var row in _displayedRows)
                     {
                         var dataRow = new Dictionary<string, string>();
-                        foreach (var colNameObj in _reviewData.Rules.Select(r => r.ColumnName))
+                        foreach (var colName in _reviewData.Rules.Select(r => r.ColumnName))
                         {
-                            var colName = colNameObj;
-                            var cellValue = row[colName]?.ToString() ?? string.Empty;
+                            var cellValue = row[colName] ?? string.Empty;
 
                             var colValidationRule = _reviewData.Rules.FirstOrDefault(r => r.ColumnName == colName);
                             if (colValidationRule != null && colValidationRule.AllowedValues != null && colValidationRule.AllowedValues.Any())
@@ -1250,10 +1249,9 @@ namespace RALSALIA.Views
                 foreach (var row in _displayedRows)
                 {
                     var dataRow = new Dictionary<string, string>();
-                    foreach (var colNameObj in columnNames)
+                    foreach (var colName in columnNames)
                     {
-                        var colName = colNameObj;
-                        var cellValue = row[colName]?.ToString() ?? string.Empty;
+                        var cellValue = row[colName] ?? string.Empty;
 
                         var rule = _reviewData.Rules.FirstOrDefault(r => r.ColumnName == colName);
                         if (rule != null && rule.AllowedValues != null && rule.AllowedValues.Any())
@@ -1624,7 +1622,7 @@ namespace RALSALIA.Views
                     totalProcesadas++;
                     // Blank source cells are skipped but still counted in totalProcesadas. The
                     // three confidence counters can therefore add up to less than the total.
-                    var rawValue = row[columnNameOrigen]?.ToString() ?? string.Empty;
+                    var rawValue = row[columnNameOrigen] ?? string.Empty;
                     
                     if (!string.IsNullOrWhiteSpace(rawValue))
                     {
